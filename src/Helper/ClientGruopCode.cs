@@ -1,0 +1,9 @@
+namespace SystemUpdateService.Helper
+{
+    public enum ClientGroupCode
+    {
+        Azure = 1,
+        AliBaba = 2,
+        Client = 3,
+    }
+}

@@ -156,7 +156,7 @@ namespace SystemUpdateService.Helper
 
         public static string ExtractPath
         {
-            get { return TargetDownload + @"\ExtractResult"; }
+            get { return TargetDownload + @"/ExtractResult"; }
         }
 
 
@@ -195,7 +195,7 @@ namespace SystemUpdateService.Helper
         public static void CreateErrorFileAndWritErro(Exception ex)
         {
             StreamWriter logFile;
-            string logPath = @"\Error" + @"\Error" + System.DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
+            string logPath = @"/Error" + @"/Error" + System.DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
             if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + logPath))
             {
                 //file not exisit
@@ -217,7 +217,7 @@ namespace SystemUpdateService.Helper
 
         public static void CreateInfoFileAndWritePlay(int intervalType, string asyncPlay, int transferInterval)
         {
-            string logPath = @"\Info" + @"\Info" + System.DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
+            string logPath = @"/Info" + @"/Info" + System.DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
             StreamWriter logFile;
             if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + logPath))
             {

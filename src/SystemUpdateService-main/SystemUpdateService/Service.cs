@@ -28,7 +28,13 @@ namespace SystemUpdateService
                    {
                        Task.Run(() => ProcessUpdateSystem(_cancellationTokenSource.Token))
                    };
-            await Task.WhenAll(_tasks);
+            try
+            {
+                await Task.WhenAll(_tasks);
+            }
+            catch (OperationCanceledException)
+            {
+            }
         }
 
         protected override void OnStop()

@@ -87,7 +87,7 @@ namespace SystemUpdateService.BLL
 
                         Site v_ClientApiSite = v_Manager.Sites.FirstOrDefault(s => s.Name == clientApi.SiteName);
                         v_ClientApiSite.Stop();
-                        MoveDirectory((AppConfiguration.ExtractPath + v_FolderName), v_OriginalPath);
+                        CopyDirectory((AppConfiguration.ExtractPath + v_FolderName), v_OriginalPath);
                         v_ClientApiSite.Start();
 
 

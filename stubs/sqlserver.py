@@ -114,8 +114,6 @@ class Session(socketserver.BaseRequestHandler):
                 elif kind == 0x01:  # SQL_BATCH: ALL_HEADERS, then the text
                     skip = struct.unpack('<I', message[:4])[0]
                     self.send(run(db, message[skip:].decode('utf-16-le')))
-                else:
-                    self.send(done(0x20 if kind == 0x06 else 0, 0))
         except (EOFError, ConnectionError):
             pass
         finally:

@@ -41,10 +41,10 @@ namespace SystemUpdateService.Tests
             return Start($"{Root}/stubs/sqlserver.py --port 0 {Folder}/SystemUpdate.sqlite {script}");
         }
 
-        // Application/ERP.zip and API/Authorization.zip, each with a file and one in a subfolder.
+        // Application/ERP.zip, API/Authorization.zip, API/ArchiveAPI.zip and API/MobileAPI.zip, each with a file and one in a subfolder.
         public int PublishServer()
         {
-            foreach (string name in new[] { "Application/ERP", "API/Authorization" })
+            foreach (string name in new[] { "Application/ERP", "API/Authorization", "API/ArchiveAPI", "API/MobileAPI" })
             {
                 string content = Path.Combine(Folder, "content", name);
                 Directory.CreateDirectory(content + "/bin");

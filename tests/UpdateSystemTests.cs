@@ -15,7 +15,7 @@ namespace SystemUpdateService.Tests
         static readonly string ErrorFolder = AppDomain.CurrentDomain.BaseDirectory + "/Error";
         static string _connection;
 
-        // Customers 101 and 102 of group 1 share Authorization (2), 102 has the ERP front (1) too; 103 is of group 2.
+        // Customers 101 and 102 of group 1 share Authorization (2), 101 has ArchiveApi (5), 102 the ERP front (1); 103 is of group 2.
         static string Rows(string folder) => $@"
 INSERT INTO [dbo].[Company] VALUES (1, 101, 1, 1, NULL, N'{folder}/c101');
 INSERT INTO [dbo].[Company] VALUES (2, 102, 1, 1, NULL, N'{folder}/c102');
@@ -24,12 +24,13 @@ INSERT INTO [dbo].[ClientApi] VALUES (1, 2, 101, N'auth101', NULL, 1);
 INSERT INTO [dbo].[ClientApi] VALUES (2, 2, 102, N'auth102', NULL, 1);
 INSERT INTO [dbo].[ClientApi] VALUES (3, 1, 102, N'erp102', NULL, 1);
 INSERT INTO [dbo].[ClientApi] VALUES (4, 2, 103, N'auth103', NULL, 1);
+INSERT INTO [dbo].[ClientApi] VALUES (5, 5, 101, N'archive101', NULL, 1);
 ";
 
         // One update pass as the service runs it, on the rows above and then the given SQL; returns what IIS was told.
-        static string Pass(Stage stage, string sql = "", int clientCode = 0, string sites = "auth101 auth102 erp102 auth103")
+        static string Pass(Stage stage, string sql = "", int clientCode = 0, string sites = "auth101 archive101 auth102 erp102 auth103")
         {
-            foreach (string folder in new[] { "c101/Authorization", "c102/Authorization", "c102/ERP", "c103/Authorization" })
+            foreach (string folder in new[] { "c101/Authorization", "c101/ArchiveApi", "c102/Authorization", "c102/ERP", "c103/Authorization" })
             {
                 Directory.CreateDirectory(Path.Combine(stage.Folder, folder));
                 File.WriteAllText(Path.Combine(stage.Folder, folder, "old.txt"), "old");
@@ -73,10 +74,10 @@ INSERT INTO [dbo].[ClientApi] VALUES (4, 2, 103, N'auth103', NULL, 1);
             using (var stage = new Stage())
             {
                 DateTime start = DateTime.Now.AddMinutes(-1);
-                Assert.Equal("auth101 Stopped\nauth101 Started\nauth102 Stopped\nauth102 Started\nerp102 Stopped\nerp102 Started\n", Pass(stage));
-                foreach (string folder in new[] { "c101/Authorization", "c102/Authorization", "c102/ERP" })
+                Assert.Equal("auth101 Stopped\nauth101 Started\narchive101 Stopped\narchive101 Started\nauth102 Stopped\nauth102 Started\nerp102 Stopped\nerp102 Started\n", Pass(stage));
+                foreach (string folder in new[] { "c101/Authorization", "c101/ArchiveApi", "c102/Authorization", "c102/ERP" })
                 {
-                    string publish = folder.EndsWith("ERP") ? "new Application/ERP" : "new API/Authorization";
+                    string publish = folder.EndsWith("ERP") ? "new Application/ERP" : folder.EndsWith("ArchiveApi") ? "new API/ArchiveAPI" : "new API/Authorization";
                     Assert.Equal(publish, File.ReadAllText($"{stage.Folder}/{folder}/new.txt"));
                     Assert.Equal(publish, File.ReadAllText($"{stage.Folder}/{folder}/bin/new.dll"));
                     Assert.Equal("old", File.ReadAllText($"{stage.Folder}/{folder.Replace("/", "_Backup/")}/old.txt"));
@@ -119,12 +120,24 @@ INSERT INTO [dbo].[ClientApi] VALUES (4, 2, 103, N'auth103', NULL, 1);
         }
 
         [Fact]
-        public void FailureEndsThePassInTheErrorLog()
+        public void FailureEndsThePassInTheErrorLogAndAMissingSiteDoesNot()
         {
             using (var stage = new Stage())
             {
-                Assert.Equal("", Pass(stage, sites: "auth102 erp102 auth103"));
-                Assert.Contains("NullReferenceException", ErrorLog);
+                // A site that IIS doesn't hold still gets its files, and the pass goes on.
+                Assert.Equal("archive101 Stopped\narchive101 Started\nauth102 Stopped\nauth102 Started\nerp102 Stopped\nerp102 Started\n",
+                    Pass(stage, sites: "archive101 auth102 erp102 auth103"));
+                Assert.Equal("new API/Authorization", File.ReadAllText(stage.Folder + "/c101/Authorization/new.txt"));
+                Assert.False(Companies()[102].NeedUpdate);
+                Assert.Equal("", ErrorLog);
+            }
+            using (var stage = new Stage())
+            {
+                // Putting in the new files fails: the site is started again.
+                Directory.CreateDirectory(stage.Folder + "/c101/Authorization");
+                File.WriteAllText(stage.Folder + "/c101/Authorization/bin", "a file where the publish has a folder");
+                Assert.Equal("auth101 Stopped\nauth101 Started\n", Pass(stage));
+                Assert.Contains("IOException", ErrorLog);
                 Assert.True(Companies()[101].NeedUpdate);
             }
             using (var stage = new Stage())

@@ -82,11 +82,11 @@ namespace SystemUpdateService.Helper
 
         public static string ArchiveAPIPath
         {
-            get { return TargetDownload + @"/MobileAPI.zip"; }
+            get { return TargetDownload + @"/ArchiveAPI.zip"; }
         }
         public static string ArchiveAPIUrl
         {
-            get { return PublishURL + @"/API/\MobileAPI.zip"; }
+            get { return PublishURL + @"/API/\ArchiveAPI.zip"; }
         }
 
         public static string ERPAPIPath

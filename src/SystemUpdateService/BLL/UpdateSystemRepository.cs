@@ -86,9 +86,15 @@ namespace SystemUpdateService.BLL
 
 
                         Site v_ClientApiSite = v_Manager.Sites.FirstOrDefault(s => s.Name == clientApi.SiteName);
-                        v_ClientApiSite.Stop();
-                        CopyDirectory((AppConfiguration.ExtractPath + v_FolderName), v_OriginalPath);
-                        v_ClientApiSite.Start();
+                        v_ClientApiSite?.Stop();
+                        try
+                        {
+                            CopyDirectory((AppConfiguration.ExtractPath + v_FolderName), v_OriginalPath);
+                        }
+                        finally
+                        {
+                            v_ClientApiSite?.Start();
+                        }
 
 
                     }

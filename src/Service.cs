@@ -68,7 +68,7 @@ namespace SystemUpdateService
                 }
                 catch (Exception ex)
                 {
-                    AppConfiguration.CreateErrorFileAndWritErro(ex);
+                    AppConfiguration.CreateErrorFileAndWriteError(ex);
                 }
                 AppConfiguration.CreateInfoFileAndWritePlay(1, $"Next play for ProcessUpdateSystem on Time:  ", 30);
                 await Task.Delay(new TimeSpan(0, 30, 0), token); 

@@ -30,14 +30,14 @@ namespace SystemUpdateService.BLL
                 AppConfiguration.SetConnectionString();
 
                 //Load Companies
-                var v_ComapnyQuery = new StringBuilder();
-                v_ComapnyQuery.AppendLine("SELECT * FROM [dbo].[Company] ");
-                v_ComapnyQuery.AppendLine(" where NeedUpdate=1 ");
-                v_ComapnyQuery.AppendLine($" and GroupCode={AppConfiguration.ClientGroupCode} ");
+                var v_CompanyQuery = new StringBuilder();
+                v_CompanyQuery.AppendLine("SELECT * FROM [dbo].[Company] ");
+                v_CompanyQuery.AppendLine(" where NeedUpdate=1 ");
+                v_CompanyQuery.AppendLine($" and GroupCode={AppConfiguration.ClientGroupCode} ");
                 if (AppConfiguration.ClientCode > 0)
-                    v_ComapnyQuery.AppendLine($" and CustomerCode={AppConfiguration.ClientCode}");
+                    v_CompanyQuery.AppendLine($" and CustomerCode={AppConfiguration.ClientCode}");
 
-                List<CompanyDto> v_CompanyList = DapperDataLayer.Query<CompanyDto>(AppConfiguration.AppConnection, v_ComapnyQuery.ToString(), null).ToList();
+                List<CompanyDto> v_CompanyList = DapperDataLayer.Query<CompanyDto>(AppConfiguration.AppConnection, v_CompanyQuery.ToString(), null).ToList();
                 if (v_CompanyList.Count == 0)
                     return;
 
@@ -109,7 +109,7 @@ namespace SystemUpdateService.BLL
             catch (Exception ex)
             {
 
-                AppConfiguration.CreateErrorFileAndWritErro(ex);
+                AppConfiguration.CreateErrorFileAndWriteError(ex);
             }
         }
 
@@ -197,7 +197,7 @@ namespace SystemUpdateService.BLL
 
         }
 
-        private void DownloadPublish(List<int> apiIdz)
+        private void DownloadPublish(List<int> apiIds)
         {
             PrepareTargetDownload();
 
@@ -209,7 +209,7 @@ namespace SystemUpdateService.BLL
                 Overwrite = true
             };
 
-            foreach (int api in apiIdz)
+            foreach (int api in apiIds)
             {
                 var v_PublishData = GetPublishData(api);
 

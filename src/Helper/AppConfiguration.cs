@@ -172,7 +172,7 @@ namespace SystemUpdateService.Helper
             }
             catch (Exception ex)
             {
-                AppConfiguration.CreateErrorFileAndWritErro(ex);
+                AppConfiguration.CreateErrorFileAndWriteError(ex);
             }
         }
 
@@ -186,13 +186,13 @@ namespace SystemUpdateService.Helper
             }
             }catch(Exception ex)
             {
-                AppConfiguration.CreateErrorFileAndWritErro(ex);
+                AppConfiguration.CreateErrorFileAndWriteError(ex);
             }
         }
 
 
 
-        public static void CreateErrorFileAndWritErro(Exception ex)
+        public static void CreateErrorFileAndWriteError(Exception ex)
         {
             StreamWriter logFile;
             string logPath = @"/Error" + @"/Error" + System.DateTime.Now.ToString("yyyy-MM-dd") + ".txt";

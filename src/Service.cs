@@ -70,7 +70,7 @@ namespace SystemUpdateService
                 {
                     AppConfiguration.CreateErrorFileAndWriteError(ex);
                 }
-                AppConfiguration.CreateInfoFileAndWritePlay(1, $"Next play for ProcessUpdateSystem on Time:  ", 30);
+                AppConfiguration.CreateInfoFileAndWritePlay((int)IntervalType.Minutes, $"Next play for ProcessUpdateSystem on Time:  ", 30);
                 await Task.Delay(new TimeSpan(0, 30, 0), token); 
             }
         }

@@ -89,7 +89,7 @@ namespace SystemUpdateService.BLL
                         v_ClientApiSite?.Stop();
                         try
                         {
-                            CopyDirectory((AppConfiguration.ExtractPath + v_FolderName), v_OriginalPath);
+                            CopyDirectory(AppConfiguration.ExtractPath + v_FolderName, v_OriginalPath);
                         }
                         finally
                         {
@@ -124,7 +124,7 @@ namespace SystemUpdateService.BLL
                 v_TargetDir.Attributes = FileAttributes.Normal;
             }
             // 移动当前文件夹内文件  
-            foreach (string file in Directory.GetFiles((sourceDir)))
+            foreach (string file in Directory.GetFiles(sourceDir))
             {
                 try
                 {
@@ -147,7 +147,7 @@ namespace SystemUpdateService.BLL
 
             }
             // 递归移动子文件夹内文件  
-            foreach (string dir in Directory.GetDirectories((sourceDir)))
+            foreach (string dir in Directory.GetDirectories(sourceDir))
                 MoveDirectory(dir, Path.Combine(targetDir, Path.GetFileName(dir)));
 
         }
@@ -186,13 +186,13 @@ namespace SystemUpdateService.BLL
                 Directory.CreateDirectory(targetDir);
 
             // 复制当前文件夹内文件  
-            foreach (string file in Directory.GetFiles((sourceDir)))
+            foreach (string file in Directory.GetFiles(sourceDir))
             {
                 File.SetAttributes(file, FileAttributes.Normal);
                 File.Copy(file, Path.Combine(targetDir, Path.GetFileName(file)), true);
             }
             // 递归复制子文件夹内文件  
-            foreach (string dir in Directory.GetDirectories((sourceDir)))
+            foreach (string dir in Directory.GetDirectories(sourceDir))
                 CopyDirectory(dir, Path.Combine(targetDir, Path.GetFileName(dir)));
 
         }
@@ -221,7 +221,7 @@ namespace SystemUpdateService.BLL
                 {
                     Directory.CreateDirectory(AppConfiguration.ExtractPath + v_FolderName);
                 }
-                archive.WriteToDirectory((AppConfiguration.ExtractPath + v_FolderName), extractionOptions);
+                archive.WriteToDirectory(AppConfiguration.ExtractPath + v_FolderName, extractionOptions);
                 archive.Dispose();
             }
         }

@@ -239,12 +239,10 @@ namespace SystemUpdateService.Helper
                         logFile.Write("\r\n" + asyncPlay + DateTime.Now.AddHours(transferInterval) + "\r\n");
                         break;
                     case (int)IntervalType.Days:
-                        DateTime dDays = DateTime.Now;
-                        logFile.Write("\r\n" + asyncPlay + dDays.AddDays(transferInterval).Date + "\r\n");
+                        logFile.Write("\r\n" + asyncPlay + DateTime.Now.AddDays(transferInterval).Date + "\r\n");
                         break;
                     case (int)IntervalType.Months:
-                        DateTime dateTime = DateTime.Now;
-                        logFile.Write("\r\n" + asyncPlay + dateTime.AddMonths(transferInterval).Date + "\r\n");
+                        logFile.Write("\r\n" + asyncPlay + DateTime.Now.AddMonths(transferInterval).Date + "\r\n");
                         break;
                 }
 
@@ -267,12 +265,10 @@ namespace SystemUpdateService.Helper
                         logFile.Write("\r\n" + asyncPlay + DateTime.Now.AddHours(transferInterval) + "\r\n");
                         break;
                     case (int)IntervalType.Days:
-                        DateTime dDays = DateTime.Now;
-                        logFile.Write("\r\n" + asyncPlay + dDays.AddDays(transferInterval).Date + "\r\n");
+                        logFile.Write("\r\n" + asyncPlay + DateTime.Now.AddDays(transferInterval).Date + "\r\n");
                         break;
                     case (int)IntervalType.Months:
-                        DateTime dateTime = DateTime.Now;
-                        logFile.Write("\r\n" + asyncPlay + dateTime.AddMonths(transferInterval).Date + "\r\n");
+                        logFile.Write("\r\n" + asyncPlay + DateTime.Now.AddMonths(transferInterval).Date + "\r\n");
                         break;
                 }
                 logFile.Close();
